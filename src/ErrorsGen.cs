@@ -26,7 +26,7 @@ namespace JetBrains.MelbeTra.Build.Tools
       {
         // Enum.Parse is case-sensitive here and throws on an unknown name, which the catch below
         // turns into a logged error and a false result.
-        var mode = (WorkMode) Enum.Parse(typeof(WorkMode), Mode);
+        var mode = (WorkModes) Enum.Parse(typeof(WorkModes), Mode);
 
         // FullPath metadata resolves the item to an absolute path, so the existence check and the
         // generator do not depend on the working directory.

@@ -6,6 +6,8 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
+using JetBrains.Annotations;
+using NotNullAttribute = JetBrains.Annotations.NotNullAttribute;
 
 namespace JetBrains.MelbeTra.Build.Tools
 {
@@ -198,10 +200,11 @@ namespace JetBrains.MelbeTra.Build.Tools
           ForkTranslation = forkTranslationValue;
         else
         {
-          // Without an explicit boolean, fork translation follows the file-wide switch. When that
-          // flag is false, it is further limited to highlightings that declare a QuickFix.
+          // Without an explicit boolean, fork translation follows the file-wide switch. When
+          // ForkTranslationOnlyIfHasQuickFixes is set, it is further limited to highlightings that
+          // declare a QuickFix.
           ForkTranslation = generator.ForkTranslationInFile &&
-                            (generator.ForkTranslationOnlyIfHasQuickFixes || element.Elements("QuickFix").Any());
+                            (!generator.ForkTranslationOnlyIfHasQuickFixes || element.Elements("QuickFix").Any());
           // The "partial" and "reanalyze" values fail bool.TryParse, so they land here. They only
           // change how the translation method body is generated, not whether it is generated.
           myForkTranslationIsPartial = forkTranslationAttribute != null && forkTranslationAttribute.Value == "partial";
@@ -743,7 +746,7 @@ namespace JetBrains.MelbeTra.Build.Tools
             {
               return $"System.Linq.Enumerable.Aggregate({myCollectionArgument}, New RichText(), Function(rt, arg) If(rt.IsEmpty, rt, rt.Append(\"{myAggregationSeparator}\")).Append({itemRepresentation}))";
             }
-            return $"System.Linq.Enumerable.Aggregate({myCollectionArgument}, New System.Text.StringBuilder(), Function (sb, arg) If(sb.Length == 0, sb, sb.Append(\"{myAggregationSeparator}\")).Append({itemRepresentation}),Function (sb) sb.ToString())";
+            return $"System.Linq.Enumerable.Aggregate({myCollectionArgument}, New System.Text.StringBuilder(), Function (sb, arg) If(sb.Length = 0, sb, sb.Append(\"{myAggregationSeparator}\")).Append({itemRepresentation}),Function (sb) sb.ToString())";
           }
           default:
             throw new NotSupportedException();
@@ -1824,7 +1827,7 @@ namespace JetBrains.MelbeTra.Build.Tools
 
         if (mySecondaryRanges != null)
         {
-          PrintLine("Public Function CalculateSecondaryRange() As System.Collections.Generic.IEnumerable(Of DocumentRange) Implements IHighlightingWithSecondaryRange.CalculateSecondaryRanges");
+          PrintLine("Public Function CalculateSecondaryRange() As System.Collections.Generic.IEnumerable(Of DocumentRange) Implements IHighlightingWithSecondaryRanges.CalculateSecondaryRanges");
           PrintLine("  Return " + mySecondaryRanges);
           PrintLine("End Function");
           PrintLine("");
@@ -1895,9 +1898,9 @@ namespace JetBrains.MelbeTra.Build.Tools
               isValid.Append(")");
           }
 
-          // This is checked only for all parameters having SkipIsValid. When the others are
-          // skipped for their type, the expression can stay empty.
-          if (myParameters.All(p => p.SkipIsValid))
+          // With every parameter skipped, for its flag or for its type, the highlighting is always
+          // valid.
+          if (isValid.Length == 0)
             isValid.Append("true");
 
           foreach (var s in isValid.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.None))

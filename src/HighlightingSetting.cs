@@ -39,12 +39,12 @@ namespace JetBrains.MelbeTra.Build.Tools
         return false;
       }
 
-      // Enum defaults must be one of the six severity names, matched case-sensitively; Bool
+      // Severity defaults must be one of the six severity names, matched case-sensitively; Bool
       // defaults must parse with bool.TryParse, so "true", "False" and " true " pass but "1"
       // fails. Any other type is invalid.
       return Type switch
       {
-        SettingType.Enum => DefaultValue is
+        SettingType.Severity => DefaultValue is
           "DO_NOT_SHOW" or
           "INFO" or
           "HINT" or
@@ -127,22 +127,20 @@ namespace JetBrains.MelbeTra.Build.Tools
         // Without a highlightingPrefix attribute on the parent, the prefix falls back to the
         // severity id.
         var highlightingPrefix = (parentElement.Attribute("highlightingPrefix")?.Value) ?? severityId;
-        // Enum defaults are accepted here and checked only later by IsValid, so an unknown Enum
-        // default gets the generic parse error rather than this specific one.
+        // Severity defaults are accepted here and checked only later by IsValid, so an unknown
+        // Severity default gets the generic parse error rather than this specific one.
         var isDefaultValue = settingType switch {
-          SettingType.Enum => true,
+          SettingType.Severity => true,
           SettingType.Bool => bool.TryParse(defaultValue, out _),
           _ => false
         };
 
-        // GetAttributeValue can return null after reporting an error, so Trim here would throw
-        // when resourceName is missing or blank; resourceType has a default and cannot take that
-        // path unless the default is blank.
-        var titleResourceName = GetAttributeValue(titleElement, "resourceName", settingName, null).Trim();
-        var titleResourceType = GetAttributeValue(titleElement, "resourceType", settingName, defaultResourceType).Trim();
-        var descriptionResourceName = GetAttributeValue(descriptionElement, "resourceName", settingName, null).Trim();
+        // GetAttributeValue returns null after reporting an error, which the check below skips.
+        var titleResourceName = GetAttributeValue(titleElement, "resourceName", settingName, null)?.Trim();
+        var titleResourceType = GetAttributeValue(titleElement, "resourceType", settingName, defaultResourceType)?.Trim();
+        var descriptionResourceName = GetAttributeValue(descriptionElement, "resourceName", settingName, null)?.Trim();
         var descriptionResourceType =
-          GetAttributeValue(descriptionElement, "resourceType", settingName, defaultResourceType).Trim();
+          GetAttributeValue(descriptionElement, "resourceType", settingName, defaultResourceType)?.Trim();
 
         if (!isDefaultValue)
         {

@@ -12,7 +12,7 @@ namespace JetBrains.MelbeTra.Build.Tools
     public InfoClass(XElement element, bool isReference, QuickFixRegistrarComponent quickFixRegistrarComponent,
       SeverityRegistrarComponent severityRegistrarComponent, ErrorDescriptionGenerator generator,
       Action<string> reportError)
-      : base(element, isReference, quickFixRegistrarComponent, severityRegistrarComponent, generator: generator, reportError: reportError)
+      : base(element, isReference, quickFixRegistrarComponent, severityRegistrarComponent, null, generator: generator, reportError: reportError)
     {
       // Fills in an overlap policy of NONE only when the base constructor left it unset.
       myOverlapResolvePolicy ??= "NONE";

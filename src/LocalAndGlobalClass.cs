@@ -77,7 +77,7 @@ namespace JetBrains.MelbeTra.Build.Tools
 
       public BaseWarningClass(XElement element, bool isReference, QuickFixRegistrarComponent quickFixRegistrarComponent,
         SeverityRegistrarComponent severityRegistrarComponent, ErrorDescriptionGenerator generator, Action<string> reportError)
-        : base(element, isReference, quickFixRegistrarComponent, severityRegistrarComponent, generator: generator, reportError: reportError)
+        : base(element, isReference, quickFixRegistrarComponent, severityRegistrarComponent, null, generator: generator, reportError: reportError)
       {
         // These class names must match the Name values that the derived classes produce from the
         // "Local"/"Global" names and the "Warning" suffix, for example "Foo" becomes
@@ -106,7 +106,7 @@ namespace JetBrains.MelbeTra.Build.Tools
         var baseClass = myGenerator.BaseClass;
         var baseInterfaces = myGenerator.BaseInterfaces;
 
-        if (myLanguageType == LanguageType.CS)
+        if (myLanguageType == LanguageType.CSHARP)
         {
           var mainInterface = myMessageIsRichText ? "IRichTextToolTipHighlighting" : "IHighlighting";
           var inheritance = baseClass != null ? baseClass + ", " + mainInterface : mainInterface;
@@ -157,7 +157,7 @@ namespace JetBrains.MelbeTra.Build.Tools
       /// </summary>
       private void GenerateFactoryMethod()
       {
-        if (myLanguageType == LanguageType.CS)
+        if (myLanguageType == LanguageType.CSHARP)
         {
           var parametersList =
             myParameters.Aggregate(string.Empty, (current, t) => current + t.TypeName + " " + t.ParameterName + ", ");
@@ -273,7 +273,7 @@ namespace JetBrains.MelbeTra.Build.Tools
 
       protected override void GenerateClassHeader()
       {
-        if (myLanguageType == LanguageType.CS)
+        if (myLanguageType == LanguageType.CSHARP)
         {
           PrintLine("public sealed partial class " + Name + " : " + myBaseClassName);
           PrintLine("{");
@@ -301,7 +301,7 @@ namespace JetBrains.MelbeTra.Build.Tools
       /// </summary>
       protected override void GenerateConstructor()
       {
-        if (myLanguageType == LanguageType.CS)
+        if (myLanguageType == LanguageType.CSHARP)
         {
           var constructorParameters = string.Empty;
           for (var i = 0; i < myParameters.Count; i++)

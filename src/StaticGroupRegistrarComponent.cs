@@ -15,16 +15,14 @@ namespace JetBrains.MelbeTra.Build.Tools
         /// <summary>
         /// Appends one attribute line per call with id and title inserted verbatim, so quotes or
         /// backslashes in them end up in the generated source. Calling twice with the same id
-        /// writes two lines. Any language other than the three checked adds nothing.
+        /// writes two lines. F# adds nothing: its files get no assembly attributes.
         /// </summary>
         public void RegisterSeverity(string id, string title)
         {
-            if (myLanguageType == LanguageType.CSharp)
+            if (myLanguageType == LanguageType.CSHARP)
                 mySeverityRegistrar.AppendLine($"[assembly: RegisterStaticHighlightingsGroupAttribute(\"{id}\", \"{title}\", true)]");
             else if (myLanguageType == LanguageType.VB)
                 mySeverityRegistrar.AppendLine($"<Assembly: RegisterStaticHighlightingsGroupAttribute(\"{id}\", \"{title}\", True)>");
-            else if (myLanguageType == LanguageType.CPP)
-                mySeverityRegistrar.AppendLine($"[assembly: RegisterStaticHighlightingsGroupAttribute(\"{id}\", \"{title}\", true)]");
         }
 
         public void Save(TextWriter writer)
