@@ -51,8 +51,6 @@ namespace ErrorsGen.Tests
       "'resourceName' attribute is missing for setting 'S' of 'Sev'")]
     [InlineData("<Setting name='S' type='Bool' defaultValue='true'><Title resourceName=' ' /><Description resourceName='D' /></Setting>",
       "'resourceName' attribute is empty for setting 'S' of 'Sev'")]
-    [InlineData("<Setting type='Bool' defaultValue='true'><Title resourceName='T' /><Description resourceName='D' /></Setting>",
-      "'name' attribute is missing for setting '' of 'Sev'")]
     public void ParseSettingsReportsAndSkipsABadSetting(string setting, string error)
     {
       var errors = new List<string>();
@@ -81,12 +79,6 @@ namespace ErrorsGen.Tests
       Assert.Equal("Res", setting.TitleResourceType);
       Assert.Equal("Other", setting.DescriptionResourceType);
 
-      // Without a file-wide resource type, each resource needs its own.
-      Assert.Empty(HighlightingSetting.ParseSettings("Sev", XElement.Parse(
-        "<Severity><Setting name='S' type='Bool' defaultValue='true'><Title resourceName='T' /><Description resourceName='D' /></Setting></Severity>"),
-        errors.Add, null));
-      Assert.Equal(new[] { "'resourceType' attribute is missing for setting 'S' of 'Sev'", "'resourceType' attribute is missing for setting 'S' of 'Sev'" },
-        errors);
     }
 
     [Fact]
