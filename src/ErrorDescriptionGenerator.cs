@@ -133,13 +133,14 @@ namespace JetBrains.MelbeTra.Build.Tools
         var usingsElement = root.Element("Usings");
         if (usingsElement != null)
         {
-          foreach (var name in usingsElement.Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+          foreach (var entry in usingsElement.Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
           {
+            var name = entry.Trim();
             writer.WriteLine(LanguageType switch
             {
-              LanguageType.CSHARP => "using " + name.Trim() + ";",
-              LanguageType.VB => "Imports " + name.Trim(),
-              _ => "open " + name.Trim()
+              LanguageType.CSHARP => "using " + name + ";",
+              LanguageType.VB => "Imports " + name,
+              _ => "open " + name
             });
           }
         }
