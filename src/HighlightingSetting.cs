@@ -26,8 +26,7 @@ namespace JetBrains.MelbeTra.Build.Tools
 
     public bool IsValid()
     {
-      // SeverityId is not checked here; ParseSettings never sets it, so it stays null for every
-      // setting built there.
+      // SeverityId is not checked here; ParseSettings takes it from its caller.
       if (string.IsNullOrWhiteSpace(SettingId) ||
           string.IsNullOrWhiteSpace(HighlightingPrefix) ||
           string.IsNullOrWhiteSpace(TitleResourceName) ||
@@ -74,7 +73,7 @@ namespace JetBrains.MelbeTra.Build.Tools
 
     public override int GetHashCode()
     {
-      // Null-tolerant because SeverityId stays null after ParseSettings. Multiplying by the prime
+      // Null-tolerant because a setting built elsewhere may leave a field unset. Multiplying by the prime
       // 397 before each XOR keeps swapped field values from hashing alike.
       return ((SeverityId != null ? SeverityId.GetHashCode() : 0) * 397 ^
               (SettingId != null ? SettingId.GetHashCode() : 0)) * 397 ^
@@ -162,6 +161,7 @@ namespace JetBrains.MelbeTra.Build.Tools
 
         var setting = new HighlightingSetting
           {
+            SeverityId = severityId,
             SettingId = settingName, 
             HighlightingPrefix = highlightingPrefix,
             TitleResourceName = titleResourceName, 

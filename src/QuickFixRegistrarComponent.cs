@@ -127,7 +127,7 @@ namespace JetBrains.MelbeTra.Build.Tools
           if (myDependencies.Count == 0) 
             writer.WriteLine("Array.empty :> _");
           else 
-            writer.WriteLine("[{0}]", string.Join(",", myDependencies.Select(d => "typeof<" + d + ">")));
+            writer.WriteLine("[{0}]", string.Join("; ", myDependencies.Select(d => "typeof<" + d + ">")));
           writer.WriteLine(
             "        member this.Register(table: JetBrains.MelbeTra.Feature.Services.QuickFixes.IQuickFixesRegistrar) =");
 

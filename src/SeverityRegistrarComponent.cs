@@ -201,7 +201,7 @@ namespace JetBrains.MelbeTra.Build.Tools
 
       // The type name comes from a SHA-256 hash of the attribute text. The same registrations
       // therefore always give the same name, while different sets get different names.
-      var hash = SHA256.Create().ComputeHash(Encoding.Unicode.GetBytes(registrarCode));
+      var hash = SHA256.HashData(Encoding.Unicode.GetBytes(registrarCode));
       var codeHashString = BitConverter.ToString(hash).Replace("-", "");
       var shortHashString = codeHashString;
 

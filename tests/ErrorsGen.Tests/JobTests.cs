@@ -89,6 +89,10 @@ namespace ErrorsGen.Tests
       Assert.Contains("public class ErrorsQuickFixRegistration", both);
       Assert.Contains("public class ErrorsCodeCleanupRegistration", both);
       AssertParsesAsCSharp(both);
+
+      // An F# list literal separates its items with semicolons; a comma would make one tuple.
+      var fs = Run(Input.Replace("'OtherRegistration'", "'OtherRegistration,LastRegistration'"), "QUICKFIX", outputName: "Out.fs");
+      Assert.Contains("member this.Dependencies = [typeof<OtherRegistration>; typeof<LastRegistration>]\n", fs.Output);
     }
 
     [Fact]
