@@ -73,8 +73,8 @@ namespace JetBrains.MelbeTra.Build.Tools
 
     public override int GetHashCode()
     {
-      // Null-tolerant because a setting built elsewhere may leave a field unset. Multiplying by the prime
-      // 397 before each XOR keeps swapped field values from hashing alike.
+      // Null-tolerant because a setting built elsewhere may leave a field unset. Multiplying by
+      // the prime 397 before each XOR keeps swapped field values from hashing alike.
       return ((SeverityId != null ? SeverityId.GetHashCode() : 0) * 397 ^
               (SettingId != null ? SettingId.GetHashCode() : 0)) * 397 ^
              (HighlightingPrefix != null ? HighlightingPrefix.GetHashCode() : 0);
