@@ -14,7 +14,7 @@ namespace JetBrains.MelbeTra.Build.Tools
       List<Dictionary<string, string>> paramOut,
       IDictionary<string, Action<string>> messenger)
     {
-      var paramJetGenerator = paramIn.Where(meta => meta["ParameterName"] == "Inputs").ToList();
+      var paramInputs = paramIn.Where(meta => meta["ParameterName"] == "Inputs").ToList();
 
       // Duplicate generator identities are merged ignoring case, but two distinct identities make
       // SingleOrDefault throw, and none gives null.
@@ -32,7 +32,7 @@ namespace JetBrains.MelbeTra.Build.Tools
 
       // Each input item is handled independently on its own worker, so the messenger callbacks may
       // be called concurrently.
-      Partitioner.Create(paramJetGenerator, true)
+      Partitioner.Create(paramInputs, true)
         .AsParallel()
         .WithDegreeOfParallelism(Environment.ProcessorCount * 2)
         .ForAll(meta =>
@@ -134,8 +134,8 @@ namespace JetBrains.MelbeTra.Build.Tools
         string macro;
         meta.TryGetValue("LangMacro", out macro);
 
-        var generator2 = new ErrorDescriptionGenerator();
-        generator2.Generate(workMode, inputFile, outFile, generatedNamespace, null, macro, messenger["E"], messenger[""]);
+        var errorDescriptionGenerator = new ErrorDescriptionGenerator();
+        errorDescriptionGenerator.Generate(workMode, inputFile, outFile, generatedNamespace, null, macro, messenger["E"], messenger[""]);
       });
     }
 
