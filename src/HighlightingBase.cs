@@ -192,8 +192,8 @@ namespace JetBrains.MelbeTra.Build.Tools
           myCodeStyleRule = NormalizeNewlines(codeStyleRuleElement.Value);
 
         var isSuppressedAttribute = element.Attribute("isSuppressedInTests");
-        if (isSuppressedAttribute != null && bool.TryParse(isSuppressedAttribute.Value, out bool isSupressedInTests))
-          myIsSuppressedInTests = isSupressedInTests;
+        if (isSuppressedAttribute != null && bool.TryParse(isSuppressedAttribute.Value, out bool isSuppressedInTests))
+          myIsSuppressedInTests = isSuppressedInTests;
 
         var forkTranslationAttribute = element.Attribute("forkTranslation");
         if (forkTranslationAttribute != null && bool.TryParse(forkTranslationAttribute.Value, out bool forkTranslationValue))
@@ -319,13 +319,13 @@ namespace JetBrains.MelbeTra.Build.Tools
           else
           {
             // Only the first colon splits the ID, so a title may itself contain colons.
-            var indexOfDoubleColon = compilerIdsFull.IndexOf(':');
-            if (indexOfDoubleColon < 0)
+            var indexOfColon = compilerIdsFull.IndexOf(':');
+            if (indexOfColon < 0)
               reportError("ID should contain ':' for " + Name);
             else
             {
-              CompilerIds = compilerIdsFull.Substring(0, indexOfDoubleColon).Trim();
-              myTitleWithoutCompilerIds = compilerIdsFull.Substring(indexOfDoubleColon + 1).TrimStart();
+              CompilerIds = compilerIdsFull.Substring(0, indexOfColon).Trim();
+              myTitleWithoutCompilerIds = compilerIdsFull.Substring(indexOfColon + 1).TrimStart();
             }
           }
         }
@@ -980,12 +980,12 @@ namespace JetBrains.MelbeTra.Build.Tools
     {
       // Configurable and external severities both produce a ConfigurableSeverityHighlighting
       // attribute. Otherwise the static attribute uses DefaultSeverity and the static group type.
-      bool fileSeverity = (myConfigurableSeverity ?? myExternalConfigurableSeverity) != null;
+      bool hasConfigurableSeverity = (myConfigurableSeverity ?? myExternalConfigurableSeverity) != null;
       
       if (myLanguageType == LanguageType.CSHARP)
       {
         var str = new StringBuilder();
-        if (fileSeverity)
+        if (hasConfigurableSeverity)
         {
           str.Append("[ConfigurableSeverityHighlighting(HIGHLIGHTING_ID, \""+myConfigurableSeverityLanguage+"\"");
         }
@@ -1020,7 +1020,7 @@ namespace JetBrains.MelbeTra.Build.Tools
 
         // A configurable severity already carries its compiler IDs through the severity
         // registration, so only static highlightings name CompilerId in the attribute.
-        if (!fileSeverity && !string.IsNullOrWhiteSpace(CompilerIds))
+        if (!hasConfigurableSeverity && !string.IsNullOrWhiteSpace(CompilerIds))
           str.Append(", CompilerId = \"" + CompilerIds + "\"");
 
         str.Append(")]");
@@ -1030,7 +1030,7 @@ namespace JetBrains.MelbeTra.Build.Tools
       else if (myLanguageType == LanguageType.VB)
       {
         var str = new StringBuilder();
-        if (fileSeverity)
+        if (hasConfigurableSeverity)
         {
           str.Append("<ConfigurableSeverityHighlighting(" + Name + ".HIGHLIGHTING_ID, \"" + myConfigurableSeverityLanguage + "\"");
         }
@@ -1068,7 +1068,7 @@ namespace JetBrains.MelbeTra.Build.Tools
         int left = "[<(".Length;
 
         var sb = new StringBuilder();
-        if (fileSeverity)
+        if (hasConfigurableSeverity)
         {
           sb.Append("[<ConfigurableSeverityHighlighting(" + Name + "HighlightingId");
           left += "ConfigurableSeverityHighlighting".Length;
@@ -1229,7 +1229,7 @@ namespace JetBrains.MelbeTra.Build.Tools
 
     void GenerateConstants()
     {
-      var empty = false;
+      var constantWritten = false;
 
       if (myLanguageType == LanguageType.CSHARP)
       {
@@ -1237,12 +1237,12 @@ namespace JetBrains.MelbeTra.Build.Tools
         if (myMessageResourceName != null)
         {
           PrintLine($"{modifier} readonly string MESSAGE = {myMessageResourceType}.{myMessageResourceName};");
-          empty = true;
+          constantWritten = true;
         }
         else if (myMessageValue != null)
         {
           PrintLine($"{modifier} const string MESSAGE = \"{myMessageValue}\";");
-          empty = true;
+          constantWritten = true;
         }
       }
       else if (myLanguageType == LanguageType.VB)
@@ -1260,9 +1260,9 @@ namespace JetBrains.MelbeTra.Build.Tools
 
       // The highlighting ID is emitted even when no message constant was written. The blank
       // separator line follows if either was written.
-      empty = GenerateHighlightingConstant() || empty;
+      constantWritten = GenerateHighlightingConstant() || constantWritten;
 
-      if (empty)
+      if (constantWritten)
         PrintLine("");
     }
 
@@ -1298,7 +1298,7 @@ namespace JetBrains.MelbeTra.Build.Tools
     /// </summary>
     public string? GetSeverityValue()
     {
-      string severity = null!;
+      string? severity = null;
       
       if (myConfigurableSeverity != null)
         severity = "\"" + myConfigurableSeverity + "\"";
@@ -1424,7 +1424,7 @@ namespace JetBrains.MelbeTra.Build.Tools
             // A parameter counts as non-nullable reference here only when it is not flagged as a
             // struct, is not in the known struct list, and its type name has no trailing "?". Only
             // those get the assert-mode null check and the bang on assignment.
-            if (!param.IsStruct && !ourStructTypesCSharp.Contains((param.TypeName)) && !param.IsNullableType)
+            if (!param.IsStruct && !ourStructTypesCSharp.Contains(param.TypeName) && !param.IsNullableType)
             {
               var defaultValue = param.DefaultValue;
               // A literal null default on a non-nullable parameter would make every call that
@@ -1493,7 +1493,7 @@ namespace JetBrains.MelbeTra.Build.Tools
             {
               // A single argument is named "__formatArgument" with no index. The FormatArguments
               // line below relies on exactly this name in the one-argument case.
-              var localVariableName = isOneArgument ? "__formatArgument" : $"{"__formatArgument"}{i}";
+              var localVariableName = isOneArgument ? "__formatArgument" : $"__formatArgument{i}";
 
               if (!directFormatArgument)
                 messageString.Append(", " + localVariableName);
@@ -1504,10 +1504,10 @@ namespace JetBrains.MelbeTra.Build.Tools
             if (directFormatArgument)
             {
               var elementType = myGenerator.NullableEnable ? "object?" : "object";
-              var arguments = string.Join(", ", Enumerable.Range(0, myMessageArguments.Count).Select(index => $"{"__formatArgument"}{index}"));
-              PrintLine("var " + "__formatArguments" + " = new " + elementType + "[] { " + arguments + " };");
+              var arguments = string.Join(", ", Enumerable.Range(0, myMessageArguments.Count).Select(index => $"__formatArgument{index}"));
+              PrintLine("var __formatArguments = new " + elementType + "[] { " + arguments + " };");
 
-              messageString.Append(", " + "__formatArguments");
+              messageString.Append(", __formatArguments");
             }
 
             messageString.Append(')');
@@ -1618,22 +1618,22 @@ namespace JetBrains.MelbeTra.Build.Tools
       {
         // Subclasses of CppHighlightingBase must override the tooltip and range members instead of
         // declaring them.
-        var publicAdasher = BaseClass != null && BaseClass.StartsWith("CppHighlightingBase") ? "public override " : "public ";
+        var memberModifier = BaseClass != null && BaseClass.StartsWith("CppHighlightingBase") ? "public override " : "public ";
 
         if (HasNonStaticMessage)
         {
           if (myMessageIsRichText)
           {
             PrintLine("public /*Localized*/ RichText RichToolTip { get; }");
-            PrintLine($"{publicAdasher}/*Localized*/ string ToolTip => RichToolTip.Text;");
+            PrintLine($"{memberModifier}/*Localized*/ string ToolTip => RichToolTip.Text;");
           }
           else
-            PrintLine($"{publicAdasher}/*Localized*/ string ToolTip {{ get; }}");
+            PrintLine($"{memberModifier}/*Localized*/ string ToolTip {{ get; }}");
         }
         else
-          PrintLine($"{publicAdasher}/*Localized*/ string ToolTip => MESSAGE.NON_LOCALIZABLE();");
+          PrintLine($"{memberModifier}/*Localized*/ string ToolTip => MESSAGE.NON_LOCALIZABLE();");
 
-        PrintLine($"{publicAdasher}/*Localized*/ string ErrorStripeToolTip => ToolTip;");
+        PrintLine($"{memberModifier}/*Localized*/ string ErrorStripeToolTip => ToolTip;");
 
         if (CanProvideFormattingArguments)
         {
@@ -1693,7 +1693,7 @@ namespace JetBrains.MelbeTra.Build.Tools
         }
         else if (myRange != null || BaseClass == null)
         {
-          PrintLine($"{publicAdasher}DocumentRange CalculateRange()");
+          PrintLine($"{memberModifier}DocumentRange CalculateRange()");
           PrintLine("{");
           if (myRange != null)
             PrintLine("return " + myRange + ";");
@@ -1888,7 +1888,7 @@ namespace JetBrains.MelbeTra.Build.Tools
             if (nullHandling && manyParameters)
               isValid.Append("(");
 
-            string notNullIsChecked = nullHandling ? $"isNull {{0}} || " : "";
+            string notNullIsChecked = nullHandling ? "isNull {0} || " : "";
             string braces = !isDocumentRange ? "()" : "";
             var validityCheck = notNullIsChecked + "{0}.IsValid" + braces;
             var propertyName = p.ParameterName;
@@ -2176,8 +2176,8 @@ namespace JetBrains.MelbeTra.Build.Tools
           var variableName = $"{p.ParameterName}Pointer";
           // For parameters that may be null, the pointer call is null-conditional, so the pointer
           // field can be null too.
-          var notNullNeeded = p.IsStruct || myNotNullParameters!=null && myNotNullParameters.Contains(p) ? "" : "?";
-          PrintLine($"var {variableName} = {p.PropertyName}{notNullNeeded}.{pointersTable.GetCreatePointerName(p.TypeName)}();");
+          var nullConditional = p.IsStruct || myNotNullParameters!=null && myNotNullParameters.Contains(p) ? "" : "?";
+          PrintLine($"var {variableName} = {p.PropertyName}{nullConditional}.{pointersTable.GetCreatePointerName(p.TypeName)}();");
 
           pointerArguments.Append(variableName);
           pointerParameters.Append($"{pointersTable.GetPointerType(p.TypeName)} {variableName}");
@@ -2199,7 +2199,7 @@ namespace JetBrains.MelbeTra.Build.Tools
         if (findHighlightingArguments.Length > 0)
           findHighlightingArguments.Append(", ");
 
-        var nullConditional = myNotNullParameters != null && myNotNullParameters.Contains(parameter) ? "!" : null;
+        var notNullBang = myNotNullParameters != null && myNotNullParameters.Contains(parameter) ? "!" : null;
         if (IsIgnorable(parameter))
         {
           findHighlightingArguments.Append(parameter.ParameterName);
@@ -2243,7 +2243,7 @@ namespace JetBrains.MelbeTra.Build.Tools
             PrintLine("");
           }
 
-          findHighlightingArguments.Append(variableName).Append(nullConditional);
+          findHighlightingArguments.Append(variableName).Append(notNullBang);
         }
       }
       PrintLine($"return new {Name}({findHighlightingArguments});");
