@@ -64,9 +64,9 @@ namespace JetBrains.MelbeTra.Build.Tools
         {
           Kind.TreeNode => $"ITreeNodePointer<{typeName}>",
           Kind.DeclaredElement => $"IDeclaredElementPointer<{typeName}>",
-          Kind.Reference => $"IReferencePointer",
-          Kind.Type => $"ITypePointer",
-          Kind.CodeStyleSuggestion => $"ICodeStyleSuggestionPointer",
+          Kind.Reference => "IReferencePointer",
+          Kind.Type => "ITypePointer",
+          Kind.CodeStyleSuggestion => "ICodeStyleSuggestionPointer",
           _ => $"ITreeNodePointer<{typeName}>"
         };
       }
@@ -143,9 +143,9 @@ namespace JetBrains.MelbeTra.Build.Tools
     /// </summary>
     public PointersTable()
     {
-      foreach (var info in ourWellKnownDeclaredElements)
+      foreach (var name in ourWellKnownDeclaredElements)
       {
-        myMap[info] = new PointerInfo(Kind.DeclaredElement);
+        myMap[name] = new PointerInfo(Kind.DeclaredElement);
       }
 
       foreach (var type in ourWellKnownTypes)
@@ -220,8 +220,8 @@ namespace JetBrains.MelbeTra.Build.Tools
     private PointerInfo Classify(string typeName)
     {
       // Is this a well known type? Our list includes declared elements and selected nodes and types
-      if (myMap.TryGetValue(typeName, out var kind))
-        return kind;
+      if (myMap.TryGetValue(typeName, out var info))
+        return info;
 
       // Anything ending with "Suggestion" is a code style suggestion
       if (typeName.EndsWith("Suggestion"))
