@@ -41,13 +41,11 @@ namespace JetBrains.MelbeTra.Build.Tools
       if (myRegistrations.Count == 0)
         return;
 
-      var compoundItemName = myRegistrationName;
-
       switch (language)
       {
         case LanguageType.CSHARP:
           writer.WriteLine("  [JetBrains.Application.ShellComponent(Instantiation.DemandAnyThreadSafe)]");
-          writer.WriteLine("  public class " + compoundItemName + " : JetBrains.MelbeTra.Feature.Services.QuickFixes.IQuickFixesProvider");
+          writer.WriteLine("  public class " + myRegistrationName + " : JetBrains.MelbeTra.Feature.Services.QuickFixes.IQuickFixesProvider");
           writer.WriteLine("  {");
 
           writer.Write("   public IEnumerable<Type> Dependencies => ");
@@ -82,7 +80,7 @@ namespace JetBrains.MelbeTra.Build.Tools
 
         case LanguageType.VB:
           writer.WriteLine("  <JetBrains.Application.ShellComponent(Instantiation.DemandAnyThreadSafe)> _");
-          writer.WriteLine("  Public Class " + compoundItemName + " : Implements JetBrains.MelbeTra.Feature.Services.QuickFixes.IQuickFixesProvider");
+          writer.WriteLine("  Public Class " + myRegistrationName + " : Implements JetBrains.MelbeTra.Feature.Services.QuickFixes.IQuickFixesProvider");
           writer.WriteLine(
             "    Public ReadOnly Property Dependencies As IEnumerable(Of Type) Implements JetBrains.MelbeTra.Feature.Services.QuickFixes.IQuickFixesProvider.Dependencies");
           writer.WriteLine("      Get");
@@ -120,7 +118,7 @@ namespace JetBrains.MelbeTra.Build.Tools
         // alone.
         case LanguageType.FSHARP:
           writer.WriteLine("[<JetBrains.Application.ShellComponent(Instantiation.DemandAnyThreadSafe)>]");
-          writer.WriteLine("type " + compoundItemName + "() =");
+          writer.WriteLine("type " + myRegistrationName + "() =");
           writer.WriteLine(
             "    interface JetBrains.MelbeTra.Feature.Services.QuickFixes.IQuickFixesProvider with");
           writer.Write("        member this.Dependencies = ");
