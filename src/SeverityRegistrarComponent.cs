@@ -65,13 +65,13 @@ namespace JetBrains.MelbeTra.Build.Tools
             var compoundItemNameWithQuotes = compoundItemName != null ? ('"' + compoundItemName + '"') : "null";
             // Line breaks are normalised to LF first and then written as an escaped CRLF inside
             // the literal. Other quotes or backslashes are not escaped.
-            var descriptionWithQuotes = description?.Trim()
+            var escapedDescription = description?.Trim()
               .Replace("\r\n", "\n")
               .Replace("\r", "\n")
               .Replace("\n", "\\r\\n");
             // When the description equals the title, it is emitted as null, so it is not
             // duplicated.
-            var quotedDescription = NullIfTheSameString(title, descriptionWithQuotes, "null");
+            var quotedDescription = NullIfTheSameString(title, escapedDescription, "null");
             var quotedTitle = title != null ? ('"' + title + '"') : "null";
 
             // Compound name and description use their resource only when the resource name is
@@ -109,11 +109,11 @@ namespace JetBrains.MelbeTra.Build.Tools
             string compoundItemNameWithQuotes = compoundItemName != null ? ('"' + compoundItemName + '"') : "Nothing";
             // VB string literals have no escapes, so each line break ends the literal and joins it
             // with vbCrLf.
-            var descriptionWithQuotes = description?.Trim()
+            var escapedDescription = description?.Trim()
               .Replace("\r\n", "\n")
               .Replace("\r", "\n")
               .Replace("\n", "\"+vbCrLf+\"");
-            var quotedDescription = NullIfTheSameString(title, descriptionWithQuotes, "Nothing");
+            var quotedDescription = NullIfTheSameString(title, escapedDescription, "Nothing");
             var quotedTitle = title != null ? ('"' + title + '"') : "Nothing";
 
             var compoundItemNameOptions = !string.IsNullOrEmpty(compoundItemNameResourceName) && compoundItemNameResourceType != null
@@ -148,11 +148,11 @@ namespace JetBrains.MelbeTra.Build.Tools
           {
             // output fsharp
             string compoundItemNameWithQuotes = compoundItemName != null ? ('"' + compoundItemName + '"') : "null";
-            var descriptionWithQuotes = description?.Trim()
+            var escapedDescription = description?.Trim()
               .Replace("\r\n", "\n")
               .Replace("\r", "\n")
               .Replace("\n", "\\r\\n");
-            var quotedDescription = NullIfTheSameString(title, descriptionWithQuotes, "null");
+            var quotedDescription = NullIfTheSameString(title, escapedDescription, "null");
             var quotedTitle = title != null ? ('"' + title + '"') : "null";
 
             var compoundItemNameOptions = !string.IsNullOrEmpty(compoundItemNameResourceName) && compoundItemNameResourceType != null
@@ -184,9 +184,9 @@ namespace JetBrains.MelbeTra.Build.Tools
       }
     }
 
-    private static string? NullIfTheSameString(string? title, string? description, string nullPtr)
+    private static string? NullIfTheSameString(string? title, string? description, string nullLiteral)
     {
-      return (title != description && description != null) ? '"' + description + '"' : nullPtr;
+      return (title != description && description != null) ? '"' + description + '"' : nullLiteral;
     }
 
     /// <summary>
@@ -203,13 +203,12 @@ namespace JetBrains.MelbeTra.Build.Tools
       // therefore always give the same name, while different sets get different names.
       var hash = SHA256.HashData(Encoding.Unicode.GetBytes(registrarCode));
       var codeHashString = BitConverter.ToString(hash).Replace("-", "");
-      var shortHashString = codeHashString;
 
       switch (myLanguageType)
       {
         case LanguageType.CSHARP:
           {
-            string uniqueTypeName = "RegisterSeverityComponent" + shortHashString;
+            string uniqueTypeName = "RegisterSeverityComponent" + codeHashString;
 
             writer.WriteLine("#region Configurable Severity Registrar");
             // The attributes must come right before the empty class, because they attach to it.
@@ -222,7 +221,7 @@ namespace JetBrains.MelbeTra.Build.Tools
           }
         case LanguageType.VB:
           {
-            string uniqueTypeName = "RegisterSeverityComponent" + shortHashString;
+            string uniqueTypeName = "RegisterSeverityComponent" + codeHashString;
 
             writer.WriteLine("#Region \"Configurable Severity Registrar\"");
             writer.Write(registrarCode);
@@ -233,7 +232,7 @@ namespace JetBrains.MelbeTra.Build.Tools
           }
         case LanguageType.FSHARP:
           {
-            string uniqueTypeName = "RegisterSeverityComponent" + shortHashString;
+            string uniqueTypeName = "RegisterSeverityComponent" + codeHashString;
 
             writer.Write(registrarCode);
             writer.WriteLine("type " + uniqueTypeName + "() = class end");
