@@ -315,20 +315,20 @@ namespace JetBrains.MelbeTra.Build.Tools
 
           PrintLine("public " + Name + "(" + constructorParameters + ")");
 
-          var constructor = new System.Text.StringBuilder();
-          constructor.Append("  : base(");
+          var baseConstructorCall = new System.Text.StringBuilder();
+          baseConstructorCall.Append("  : base(");
           for (var i = 0; i < myParameters.Count; i++)
           {
             if (i > 0)
             {
-              constructor.Append(", ");
+              baseConstructorCall.Append(", ");
             }
 
-            constructor.Append(myParameters[i].ParameterName);
+            baseConstructorCall.Append(myParameters[i].ParameterName);
           }
 
-          constructor.Append(")");
-          PrintLine(constructor.ToString());
+          baseConstructorCall.Append(")");
+          PrintLine(baseConstructorCall.ToString());
 
           PrintLine("{");
           PrintLine("}");
@@ -348,20 +348,20 @@ namespace JetBrains.MelbeTra.Build.Tools
 
           PrintLine("Public Sub New(" + constructorParameters + ")");
 
-          var constructor = new System.Text.StringBuilder();
-          constructor.Append("  MyBase.New(");
+          var baseConstructorCall = new System.Text.StringBuilder();
+          baseConstructorCall.Append("  MyBase.New(");
           for (var i = 0; i < myParameters.Count; i++)
           {
             if (i > 0)
             {
-              constructor.Append(", ");
+              baseConstructorCall.Append(", ");
             }
 
-            constructor.Append(myParameters[i].ParameterName);
+            baseConstructorCall.Append(myParameters[i].ParameterName);
           }
 
-          constructor.Append(")");
-          PrintLine(constructor.ToString());
+          baseConstructorCall.Append(")");
+          PrintLine(baseConstructorCall.ToString());
 
           PrintLine("End Sub");
         }
