@@ -125,10 +125,10 @@ namespace JetBrains.MelbeTra.Build.Tools
 
         // Without a highlightingPrefix attribute on the parent, the prefix falls back to the
         // severity id.
-        var highlightingPrefix = (parentElement.Attribute("highlightingPrefix")?.Value) ?? severityId;
+        var highlightingPrefix = parentElement.Attribute("highlightingPrefix")?.Value ?? severityId;
         // Severity defaults are accepted here and checked only later by IsValid, so an unknown
         // Severity default gets the generic parse error rather than this specific one.
-        var isDefaultValue = settingType switch {
+        var isValidDefaultValue = settingType switch {
           SettingType.Severity => true,
           SettingType.Bool => bool.TryParse(defaultValue, out _),
           _ => false
@@ -141,7 +141,7 @@ namespace JetBrains.MelbeTra.Build.Tools
         var descriptionResourceType =
           GetAttributeValue(descriptionElement, "resourceType", settingName, defaultResourceType)?.Trim();
 
-        if (!isDefaultValue)
+        if (!isValidDefaultValue)
         {
           reportError("'" + defaultValue + "' is not a valid setting type for setting '" + settingName + "' in '" + severityId + "'");
           continue;
